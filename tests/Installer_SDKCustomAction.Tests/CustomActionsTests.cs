@@ -10,7 +10,7 @@ using Xunit;
 namespace Installer_SDKSearchCustomAction.Tests
 {
     // One class: its tests share the process's environment and registry, so xunit runs them one at a time.
-    public class CustomActionsTests : IDisposable
+    public class CustomActionsTests
     {
         private static readonly string Root = Path.Combine(Path.GetTempPath(), "gsc-sdk-tests-" + Guid.NewGuid());
 
@@ -20,8 +20,9 @@ namespace Installer_SDKSearchCustomAction.Tests
             Environment.SetEnvironmentVariable("MONO_REGISTRY_PATH", Path.Combine(Root, "registry"));
         }
 
-        public void Dispose()
+        public CustomActionsTests()
         {
+            // Each test starts with neither the variable nor the key.
             Environment.SetEnvironmentVariable("GSC_SDK", null);
             Registry.LocalMachine.DeleteSubKeyTree(@"SOFTWARE\Genetec", false);
         }
