@@ -101,7 +101,7 @@ namespace Installer_SDKSearchCustomAction
 
             session.Log($"{SdkEnvironmentalVariable} environment variable not found or it contains an invalid value");
 
-            string registryKeyString = Environment.Is64BitProcess ? InstallationRegistryKey : InstallationRegistryKeyX32Bit;
+            string registryKeyString = Environment.Is64BitProcess ? InstallationRegistryKeyX32Bit : InstallationRegistryKey;
             string sdkLocationFromRegistry = GetLatestSdkLocationFromRegistry(registryKeyString, session);
             if (!string.IsNullOrEmpty(sdkLocationFromRegistry))
             {

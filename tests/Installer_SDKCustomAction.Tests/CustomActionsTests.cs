@@ -14,6 +14,9 @@ namespace Installer_SDKSearchCustomAction.Tests
     {
         private static readonly string Root = Path.Combine(Path.GetTempPath(), "gsc-sdk-tests-" + Guid.NewGuid());
 
+        // Security Center writes its keys to the 32-bit registry view, which a 64-bit process sees under Wow6432Node.
+        private static readonly string GenetecKey = Environment.Is64BitProcess ? @"SOFTWARE\Wow6432Node\Genetec" : @"SOFTWARE\Genetec";
+
         static CustomActionsTests()
         {
             // Mono's registry in files, read from here from the first registry use on: the machine's store is never touched.
@@ -24,7 +27,7 @@ namespace Installer_SDKSearchCustomAction.Tests
         {
             // Each test starts with neither the variable nor the key.
             Environment.SetEnvironmentVariable("GSC_SDK", null);
-            Registry.LocalMachine.DeleteSubKeyTree(@"SOFTWARE\Genetec", false);
+            Registry.LocalMachine.DeleteSubKeyTree(GenetecKey, false);
         }
 
         private static string Folder(string name)
@@ -34,7 +37,7 @@ namespace Installer_SDKSearchCustomAction.Tests
 
         private static void AddVersion(string version, string installationPath)
         {
-            using (var key = Registry.LocalMachine.CreateSubKey(@"SOFTWARE\Genetec\Security Center\" + version))
+            using (var key = Registry.LocalMachine.CreateSubKey(GenetecKey + @"\Security Center\" + version))
             {
                 if (installationPath != null)
                 {
