@@ -30,7 +30,7 @@ namespace Installer_SDKSearchCustomAction
         /// Example: HKLM_x32\SOFTWARE\Genetec\Security Center\11.0.0.1619 Key: [Installation Path] Value: "C:\Program Files (x86)\Genetec Security Center 5.7"
         /// Example (version number without build number):HKLM_x32\SOFTWARE\Genetec\Security Center\5.7 :Key: [Installation Path] Value: "C:\Program Files (x86)\Genetec Security Center 5.7"
         /// </remarks>
-        private static string GetLatestSdkLocationFromRegistry(string registryKeyName, Session ss)
+        private static string GetLatestSdkLocationFromRegistry(string registryKeyName, Session session)
         {
             using (RegistryKey registryKey = Registry.LocalMachine.OpenSubKey(registryKeyName))
             {
@@ -39,7 +39,7 @@ namespace Installer_SDKSearchCustomAction
                     return null;
                 }
 
-                ss.Log($"Looking inside the registry: {registryKey.Name}");
+                session.Log($"Looking inside the registry: {registryKey.Name}");
 
                 IEnumerable<string> subKeyNames = registryKey.GetSubKeyNames();
 
@@ -55,24 +55,24 @@ namespace Installer_SDKSearchCustomAction
                         {
                             if (versionKey == null)
                             {
-                                ss.Log($"ERROR: An error occurred while opening subkey '{subKeyName}' of registry key '{registryKey}'");
+                                session.Log($"ERROR: An error occurred while opening subkey '{subKeyName}' of registry key '{registryKey}'");
                                 return null;
                             }
 
                             if (versionKey.GetValue(SdkInstallPathName) == null)
                             {
-                                ss.Log($"Key '{versionKey}' does not contain value '{SdkInstallPathName}', skipping...");
+                                session.Log($"Key '{versionKey}' does not contain value '{SdkInstallPathName}', skipping...");
                                 return null;
                             }
 
                             string installationPath = versionKey.GetValue(SdkInstallPathName).ToString();
                             if (!string.IsNullOrEmpty(installationPath) && Directory.Exists(installationPath))
                             {
-                                ss.Log($"The InstallationPath is found and the directory exists at: {installationPath} version: {subVersion}");
+                                session.Log($"The InstallationPath is found and the directory exists at: {installationPath} version: {subVersion}");
                                 return new Tuple<Version, string>(subVersion, installationPath);
                             }
 
-                            ss.Log("The Installation path is invalid at: " + installationPath);
+                            session.Log("The Installation path is invalid at: " + installationPath);
                         }
 
                         return null;
