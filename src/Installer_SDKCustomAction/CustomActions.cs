@@ -12,7 +12,7 @@ namespace Installer_SDKSearchCustomAction
         /// <param name="session">MSI Session.</param>
         /// <returns>Success when the SDK is found, otherwise UserExit.</returns>
         [CustomAction]
-        public static ActionResult SearchGenetecSdk(Microsoft.Deployment.WindowsInstaller.Session session)
+        public static ActionResult SearchGenetecSdk(Session session)
         {
             session.Log("Start of SearchGenetecSdk Custom Action");
 
